@@ -1,0 +1,17 @@
+#region
+
+using Godot;
+
+#endregion
+
+namespace Renvelin
+{
+    /// <summary>
+    /// Hooks called around saving; doAfterLoad returns the instance to use after loading.
+    /// </summary>
+    public interface Saveable
+    {
+        void doBeforeSave();
+        Saveable doAfterLoad();
+    }
+}
