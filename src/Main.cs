@@ -1015,6 +1015,11 @@ public class Main : Control, PresentationLayer
         container.CallDeferred("shake", 5);
     }
 
+    public void spawnMergeEffect(Vector2 point, Vector2 direction, TileBlock result)
+    {
+        Visuals.spawnMergeEffect(point, direction, result, gridView, particlesContainer);
+    }
+
     public void makeTileBlockVisible(TileBlock tileBlock)
     {
         tileBlock.tileNode.Visible = true;

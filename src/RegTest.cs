@@ -55,18 +55,18 @@ public class RegTest : Control
 
         // The backup is taken before any move, so a saved inconsistency can be replayed from the
         // state that caused it.
-        GameState backup = Main.copyGameState(gameState);
+        GameState backup = Main.copyGameState(gameState, false);
         GameState savedState = serializedCopy(gameState);
         if (!assertObjectsEqual(backup, savedState))
             throw new Exception("Deep Copy needs to be adapted! See log output for details.");
 
         // The trial move runs on the serialized copy, so an invalid direction leaves the live
         // state untouched.
-        MoveResult tempMove = savedState.movePlayer(dir, shouldAdvanceCounter: true);
+        MoveResult tempMove = savedState.movePlayer(dir, false, default(Renvelin.Point), false);
 
         if (tempMove.isValidMove())
         {
-            MoveResult result = gameState.movePlayer(dir, shouldAdvanceCounter: true);
+            MoveResult result = gameState.movePlayer(dir, false, default(Renvelin.Point), false);
             if (result != null)
             {
                 // An inconsistency stops this frame before checkTwist, and the same backup is

@@ -50,7 +50,7 @@ public class TileBlock : Resource {
         return getColor(value, frozen, immovable && !ignoreSpecialProperty, gold && !ignoreSpecialProperty, id);
     }
 
-    public static Color getColor(int value, bool frozen, bool immovable, bool gold, int id = 0){
+    public static Color getColor(int value, bool frozen, bool immovable = false, bool gold = false, int id = 0){
         int i = value - 1;
         if(i < 0 || i >= colors.Length){
             GD.PrintErr("Asking for color data while block has invalid value: " + value);
@@ -148,7 +148,7 @@ public class TileBlock : Resource {
         }
     }
 
-    public TileBlock copy(bool keepTileNode){
+    public TileBlock copy(bool keepTileNode = false){
         return new TileBlock(this, keepTileNode);
     }
 

@@ -25,7 +25,7 @@ public class Lightning : Node2D
         line.Points = new Vector2[] { position1, position2 };
     }
 
-    public void addTween(TweenGDX gdx, float duration)
+    public void addTween(TweenGDX gdx, float duration = 0.5f)
     {
         // Calls between beginParallel and endParallel are grouped so the three tweens run
         // together.
