@@ -273,7 +273,8 @@ namespace Godot
             var node = (Node)Activator.CreateInstance(type);
             node.name = childName;
             node.standIn = true;
-            node.sceneRoot = SceneBindings.Nodes.ContainsKey(childName) && type == bound;
+            // A node with a class of the game's own is an instanced scene of its own.
+            node.sceneRoot = type.Assembly != typeof(Node).Assembly;
             AddChild(node);
             return node;
         }
@@ -284,7 +285,11 @@ namespace Godot
             var node = (Node)Activator.CreateInstance(type);
             node.name = name;
             node.standIn = true;
-            node.sceneRoot = sceneRoot;
+            node.sceneRoot = type.Assembly != typeof(Node).Assembly;
+            // What the game set on the created node carries over, as one node of the scene.
+            foreach (var prop in GetType().GetProperties())
+                if (prop.CanRead && prop.CanWrite && prop.DeclaringType.Assembly == typeof(Node).Assembly && prop.Name != nameof(Name))
+                    prop.SetValue(node, prop.GetValue(this));
             var p = parent;
             int index = p.children.IndexOf(this);
             foreach (var c in children.ToArray())
