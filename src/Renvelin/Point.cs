@@ -12,11 +12,11 @@ namespace Renvelin
         public int x;
         public int y;
 
-        public static readonly Point UP = new Point(0, -1);
-        public static readonly Point DOWN = new Point(0, 1);
-        public static readonly Point LEFT = new Point(-1, 0);
-        public static readonly Point RIGHT = new Point(1, 0);
-        public static readonly Point[] DIRS = { UP, DOWN, LEFT, RIGHT };
+        public static Point UP => new Point(0, -1);
+        public static Point DOWN => new Point(0, 1);
+        public static Point LEFT => new Point(-1, 0);
+        public static Point RIGHT => new Point(1, 0);
+        public static Point[] DIRS => new[] { UP, DOWN, LEFT, RIGHT };
 
         public Point(int x, int y)
         {

@@ -19,7 +19,7 @@ namespace Godot
         {
             Type type = SceneBindings.Scenes.TryGetValue(ResourcePath, out var bound) && asked.IsAssignableFrom(bound) ? bound : asked;
             var node = (Node)Activator.CreateInstance(type);
-            node.Name = type.Name;
+            node.Name = System.IO.Path.GetFileNameWithoutExtension(ResourcePath);
             node.Filename = ResourcePath;
             node.sceneRoot = true;
             return node;
