@@ -95,13 +95,16 @@ namespace Godot
         public Theme Theme { get; set; }
         public string ThemeTypeVariation { get; set; } = "";
 
-        /// <summary>A control of an unwritten scene fills its parent control or the viewport.</summary>
+        /// <summary>
+        /// A control of an unwritten scene fills its parent control or the viewport, as does the
+        /// main scene's root control.
+        /// </summary>
         public Vector2 RectSize
         {
             get
             {
                 if (size.HasValue) return size.Value;
-                if (!standIn) return RectMinSize;
+                if (!standIn && !(GetParent() is Viewport)) return RectMinSize;
                 for (Node n = GetParent(); n != null; n = n.GetParent())
                 {
                     if (n is Control c) return c.RectSize;

@@ -50,6 +50,8 @@ namespace Host
             {
                 // The board sits at the viewport's centre, as the main scene places it.
                 Scene.AddChild(new Node2D { Name = "content", Position = Tree.Root.Size / 2 });
+                // The tutorial popup's layer is hidden until a tutorial opens.
+                Scene.AddChild(new Control { Name = "Tutorial", Visible = false });
             }
             Tree.Root.AddChild(Scene);
         }

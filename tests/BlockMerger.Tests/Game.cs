@@ -56,6 +56,13 @@ namespace BlockMerger.Tests
             return save;
         }
 
+        /// <summary>The viewport coordinates of a cell's centre, as the host's touch commands take them.</summary>
+        public static string Cell(this GameHost host, int x, int y, float dx = 0, float dy = 0)
+        {
+            Vector2 at = host.Main().container.ToGlobal(host.Main().gridView.gridToTilePos(new Point(x, y))) + new Vector2(dx, dy);
+            return at.x.ToString(System.Globalization.CultureInfo.InvariantCulture) + " " + at.y.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         /// <summary>The first direction that moves something on this board, if any.</summary>
         public static string ValidKey(GameState state)
         {

@@ -144,6 +144,7 @@ namespace BlockMerger.Tests
         [Fact]
         public void UndoGoesBackAndSpendsAnUndo()
         {
+            SaveState.maxAvailableUndos = 8;
             var save = newRun(7);
             string start = save.current().boardToDebugString();
             Assert.True(play(save, Point.LEFT) || play(save, Point.RIGHT));
