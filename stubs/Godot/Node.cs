@@ -69,7 +69,13 @@ namespace Godot
         public Node GetParent() => parent;
         public int GetChildCount() => children.Count;
         public Node GetChild(int idx) => idx >= 0 && idx < children.Count ? children[idx] : null;
-        public T GetChild<T>(int idx) where T : class => (T)(object)GetChild(idx);
+        /// <summary>A created node asked for its next child of a type gets one, as its scene had.</summary>
+        public T GetChild<T>(int idx) where T : class
+        {
+            if (standIn && idx == children.Count && typeof(Node).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract)
+                Create(typeof(T).Name, typeof(T));
+            return (T)(object)GetChild(idx);
+        }
         public Collections.Array GetChildren() => new Collections.Array(children.ToArray());
         internal IReadOnlyList<Node> Children => children;
 
