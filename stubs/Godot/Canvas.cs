@@ -136,6 +136,7 @@ namespace Godot
 
         public bool HasFocus() => GetViewport()?.focused == this;
         public void GrabFocus() { if (GetViewport() != null) GetViewport().focused = this; }
+        public void ReleaseFocus() { if (HasFocus()) GetViewport().focused = null; }
     }
 
     public class Container : Control { }

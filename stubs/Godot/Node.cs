@@ -43,6 +43,8 @@ namespace Godot
         internal bool standIn;
         /// <summary>The root of an instanced scene: the scope of its %UniqueName nodes.</summary>
         internal bool sceneRoot;
+        /// <summary>Has a scene-unique name: found by %Name.</summary>
+        internal bool unique;
 
         public string Name
         {
@@ -220,7 +222,7 @@ namespace Godot
             while (queue.Count > 0)
             {
                 var n = queue.Dequeue();
-                if (n.name == unique) return n;
+                if (n.unique && n.name == unique) return n;
                 if (!n.sceneRoot) foreach (var c in n.children) queue.Enqueue(c);
             }
             return null;
@@ -255,8 +257,12 @@ namespace Godot
                 else if (part == ".") next = current;
                 else if (part.StartsWith("%"))
                 {
-                    var root = current.SceneRoot();
-                    next = current.FindUnique(part.Substring(1)) ?? root.Create(part.Substring(1), last ? asked : null);
+                    next = current.FindUnique(part.Substring(1));
+                    if (next == null)
+                    {
+                        next = current.Create(part.Substring(1), last ? asked : null);
+                        next.unique = true;
+                    }
                 }
                 else next = current.children.FirstOrDefault(c => c.name == part) ?? current.Create(part, last ? asked : null);
                 if (next == null) throw new InvalidOperationException("Node not found: " + path);
@@ -279,8 +285,6 @@ namespace Godot
             var node = (Node)Activator.CreateInstance(type);
             node.name = childName;
             node.standIn = true;
-            // A node with a class of the game's own is an instanced scene of its own.
-            node.sceneRoot = type.Assembly != typeof(Node).Assembly;
             AddChild(node);
             return node;
         }
@@ -291,7 +295,7 @@ namespace Godot
             var node = (Node)Activator.CreateInstance(type);
             node.name = name;
             node.standIn = true;
-            node.sceneRoot = type.Assembly != typeof(Node).Assembly;
+            node.unique = unique;
             // What the game set on the created node carries over, as one node of the scene.
             foreach (var prop in GetType().GetProperties())
                 if (prop.CanRead && prop.CanWrite && prop.DeclaringType.Assembly == typeof(Node).Assembly && prop.Name != nameof(Name))

@@ -24,6 +24,7 @@ namespace Host
             SceneBindings.Nodes["PausePanel"] = typeof(PausePanel);
             SceneBindings.Nodes["TitleScreenPanel"] = typeof(TitleScreenPanel);
             SceneBindings.Nodes["CoolBtn"] = typeof(BouncyButton);
+            SceneBindings.Nodes["EnterNamePanel"] = typeof(EnterNamePanel);
             SceneBindings.Scenes["res://Main.tscn"] = typeof(Main);
             SceneBindings.Scenes["res://RegTest.tscn"] = typeof(RegTest);
             var tutorials = new Dictionary<string, Type>
