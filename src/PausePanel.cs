@@ -1,8 +1,9 @@
 using Godot;
 
 /// <summary>
-/// The pause menu. Its buttons' signals (muteBtnPressed, restartBtnPressed, debugUnlock, ...) reach
-/// Main as _on_PausePanel_&lt;signal&gt;; Main lists the score summaries in listOfSummaries.
+/// The pause menu, shown while the game is paused. Its buttons' signals (muteBtnPressed,
+/// restartBtnPressed, debugUnlock, ...) reach Main as _on_PausePanel_&lt;signal&gt;; Main lists the
+/// score summaries in listOfSummaries.
 /// </summary>
 public class PausePanel : Control
 {
@@ -11,5 +12,11 @@ public class PausePanel : Control
     public override void _Ready()
     {
         listOfSummaries = GetNode<Control>("%ListOfSummaries");
+        GetParent().Connect("pauseSignal", this, nameof(onPauseSignal));
+    }
+
+    public void onPauseSignal(bool paused)
+    {
+        Visible = paused;
     }
 }

@@ -58,6 +58,15 @@ namespace Godot
                 list.RemoveAll(c => c.target == target && c.method == method);
         }
 
+        public Collections.Array GetSignalConnectionList(string signal)
+        {
+            var result = new Collections.Array();
+            if (connections.TryGetValue(signal, out var list))
+                foreach (var c in list)
+                    result.Add(new Collections.Dictionary { { "signal", signal }, { "target", c.target }, { "method", c.method } });
+            return result;
+        }
+
         public bool IsConnected(string signal, Object target, string method) =>
             connections.TryGetValue(signal, out var list) && list.Any(c => c.target == target && c.method == method);
 

@@ -142,7 +142,8 @@ namespace Host
             button.EmitSignal("button_down");
             button.EmitSignal("button_up");
             button.EmitSignal("pressed");
-            if (button.ToggleMode)
+            // The scene made a button a toggle button where the game listens to its toggled signal.
+            if (button.ToggleMode || button.GetSignalConnectionList("toggled").Count > 0)
             {
                 button.Pressed = !button.Pressed;
                 button.EmitSignal("toggled", button.Pressed);
