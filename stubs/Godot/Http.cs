@@ -1,5 +1,5 @@
 // Stand-in for Godot 3's HTTPRequest node: Request makes a real HTTP request and request_completed
-// is emitted on the main loop, in a later frame.
+// is emitted on the main loop, in the next frame.
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
@@ -66,8 +66,13 @@ namespace Godot
             return Error.Ok;
         }
 
+        /// <summary>
+        /// Frames run as fast as they can here, so the next frame waits for the answer (at most the
+        /// client's timeout) and then emits it, as a frame of the real game would once it came.
+        /// </summary>
         internal override void InternalProcess(float delta)
         {
+            running?.Wait(TimeSpan.FromSeconds(11));
             while (done.TryDequeue(out var args)) EmitSignal("request_completed", args);
         }
     }

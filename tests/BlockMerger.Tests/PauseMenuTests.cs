@@ -137,21 +137,14 @@ namespace BlockMerger.Tests
         public void TheReplayIsPostedToTheReplayServer()
         {
             var host = Game.Start(autosave: board());
-            string failed = printed(() => { host.Run("emit PausePanel replayBtnPressed"); for (int i = 0; i < 300 && !failedYet(host); i++) { host.Frame(); System.Threading.Thread.Sleep(5); } });
-            Assert.Contains("http request failed", failed);
+            Assert.Contains("http request failed", printed(() => host.Run("emit PausePanel replayBtnPressed")));
 
             using (new ReplayServer.Server())
             {
-                string answer = printed(() =>
-                {
-                    host.Run("emit PausePanel replayBtnPressed");
-                    for (int i = 0; i < 600; i++) { host.Frame(); System.Threading.Thread.Sleep(5); }
-                });
+                string answer = printed(() => host.Run("emit PausePanel replayBtnPressed"));
                 Assert.Contains("HTTP CODE: 200", answer);
                 Assert.Contains("Response: {\"seed\":\"" + host.Main().saveState.getRngSeed() + "\",\"moves\":0}", answer);
             }
         }
-
-        private static bool failedYet(GameHost host) => !((HTTPRequest)host.Node("HTTPRequest")).Busy;
     }
 }
