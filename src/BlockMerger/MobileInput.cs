@@ -75,31 +75,22 @@ namespace BlockMerger
 
         public void handleInput(InputEvent inputEvent, GameState gameState, Main main)
         {
-            if (inputEvent is InputEventScreenTouch touch)
+            bool touch = inputEvent is InputEventScreenTouch;
+            if (touch || inputEvent is InputEventMouseButton mouseButton && mouseButton.ButtonIndex == (int)ButtonList.Left)
             {
-                if (touch.Pressed)
+                Vector2 position = touch ? ((InputEventScreenTouch)inputEvent).Position : ((InputEventMouseButton)inputEvent).Position;
+                if (inputEvent.IsPressed())
                 {
-                    press(touch.Position, gameState, main);
+                    press(position, gameState, main);
                 }
                 else
                 {
-                    release(touch.Position, gameState, main);
+                    release(position, gameState, main);
                 }
             }
             else if (inputEvent is InputEventScreenDrag drag)
             {
                 move(drag.Position, gameState, main, true);
-            }
-            else if (inputEvent is InputEventMouseButton mouseButton && mouseButton.ButtonIndex == (int)ButtonList.Left)
-            {
-                if (mouseButton.Pressed)
-                {
-                    press(mouseButton.Position, gameState, main);
-                }
-                else
-                {
-                    release(mouseButton.Position, gameState, main);
-                }
             }
             else if (inputEvent is InputEventMouseMotion mouseMotion)
             {

@@ -65,8 +65,6 @@ namespace Godot
 
         public override Transform2D GetTransform() => Transform2D.From(Position, Rotation, Scale);
 
-        public Transform2D GlobalTransform => GetGlobalTransform();
-
         public Vector2 GlobalPosition
         {
             get => GetGlobalTransform().origin;
@@ -89,9 +87,6 @@ namespace Godot
 
         public Vector2 RectPosition { get; set; }
         public Vector2 RectScale { get; set; } = Vector2.One;
-        public Vector2 RectPivotOffset { get; set; }
-        public float RectRotation { get; set; }
-        public Vector2 RectMinSize { get; set; }
         public Theme Theme { get; set; }
         public string ThemeTypeVariation { get; set; } = "";
 
@@ -104,7 +99,7 @@ namespace Godot
             get
             {
                 if (size.HasValue) return size.Value;
-                if (!standIn && !(GetParent() is Viewport)) return RectMinSize;
+                if (!standIn && !(GetParent() is Viewport)) return Vector2.Zero;
                 for (Node n = GetParent(); n != null; n = n.GetParent())
                 {
                     if (n is Control c) return c.RectSize;
@@ -115,9 +110,7 @@ namespace Godot
             set => size = value;
         }
 
-        public override Transform2D GetTransform() =>
-            Transform2D.From(RectPosition + RectPivotOffset, RectRotation * Mathf.Pi / 180f, RectScale) *
-            Transform2D.From(-RectPivotOffset, 0, Vector2.One);
+        public override Transform2D GetTransform() => Transform2D.From(RectPosition, 0, RectScale);
 
         public Vector2 RectGlobalPosition
         {
@@ -172,7 +165,6 @@ namespace Godot
     }
 
     public class Button : BaseButton { public string Text { get; set; } = ""; }
-    public class CheckButton : Button { }
 
     public class TextureButton : BaseButton
     {
@@ -267,16 +259,11 @@ namespace Godot
     public class Texture : Resource
     {
         public virtual Image GetData() => new Image();
-        public virtual int GetWidth() => 0;
-        public virtual int GetHeight() => 0;
     }
-
-    public class StreamTexture : Texture { }
 
     /// <summary>A blank image: the game's art is not here.</summary>
     public class Image : Resource
     {
-        public int GetWidth() => 0;
         public int GetHeight() => 0;
         public void Lock() { }
         public void Unlock() { }

@@ -7,11 +7,8 @@ namespace Godot
 
     public class InputEvent : Resource
     {
-        public int Device { get; set; }
         public virtual bool IsPressed() => false;
         public virtual bool IsAction(string action) => false;
-        public bool IsActionPressed(string action) => IsAction(action) && IsPressed();
-        public bool IsActionReleased(string action) => IsAction(action) && !IsPressed();
     }
 
     /// <summary>A key press; Action is the input-map action the key is bound to.</summary>
@@ -26,7 +23,6 @@ namespace Godot
     public class InputEventMouse : InputEvent
     {
         public Vector2 Position { get; set; }
-        public Vector2 GlobalPosition { get => Position; set => Position = value; }
     }
 
     public class InputEventMouseButton : InputEventMouse
@@ -38,8 +34,6 @@ namespace Godot
 
     public class InputEventMouseMotion : InputEventMouse
     {
-        public Vector2 Relative { get; set; }
-        public int ButtonMask { get; set; }
     }
 
     public class InputEventScreenTouch : InputEvent
@@ -55,7 +49,6 @@ namespace Godot
         public int Index { get; set; }
         public Vector2 Position { get; set; }
         public Vector2 Relative { get; set; }
-        public Vector2 Speed { get; set; }
     }
 
     public static class Input

@@ -20,19 +20,12 @@ namespace Godot
         public static Vector2 Right => new Vector2(1, 0);
 
         public float Length() => Mathf.Sqrt(x * x + y * y);
-        public float LengthSquared() => x * x + y * y;
         public float Angle() => Mathf.Atan2(y, x);
-        public Vector2 Normalized() { float l = Length(); return l == 0 ? this : new Vector2(x / l, y / l); }
-        public float DistanceTo(Vector2 to) => (to - this).Length();
-        public float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
+        public float DistanceSquaredTo(Vector2 to) => (to.x - x) * (to.x - x) + (to.y - y) * (to.y - y);
         public Vector2 LinearInterpolate(Vector2 to, float weight) => new Vector2(x + (to.x - x) * weight, y + (to.y - y) * weight);
         public Vector2 LimitLength(float length = 1f) { float l = Length(); return l > 0 && length < l ? this / l * length : this; }
         public bool IsEqualApprox(Vector2 other) => Mathf.IsEqualApprox(x, other.x) && Mathf.IsEqualApprox(y, other.y);
-        public Vector2 Rotated(float phi) { float c = Mathf.Cos(phi), s = Mathf.Sin(phi); return new Vector2(x * c - y * s, x * s + y * c); }
         public float Dot(Vector2 with) => x * with.x + y * with.y;
-        public Vector2 Abs() => new Vector2(Math.Abs(x), Math.Abs(y));
-        public Vector2 Floor() => new Vector2(Mathf.Floor(x), Mathf.Floor(y));
-        public Vector2 Round() => new Vector2(Mathf.Round(x), Mathf.Round(y));
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -56,9 +49,6 @@ namespace Godot
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 Zero => new Vector3(0, 0, 0);
         public Vector3 LinearInterpolate(Vector3 to, float w) => new Vector3(x + (to.x - x) * w, y + (to.y - y) * w, z + (to.z - z) * w);
-        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
-        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator *(Vector3 a, float s) => new Vector3(a.x * s, a.y * s, a.z * s);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
         public bool Equals(Vector3 other) => this == other;
@@ -124,7 +114,6 @@ namespace Godot
         public Vector2 Size;
         public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
         public Rect2(float x, float y, float w, float h) : this(new Vector2(x, y), new Vector2(w, h)) { }
-        public Vector2 End => Position + Size;
         public Vector2 GetCenter() => Position + Size / 2;
         public bool HasPoint(Vector2 p) =>
             p.x >= Position.x && p.y >= Position.y && p.x < Position.x + Size.x && p.y < Position.y + Size.y;
@@ -162,14 +151,12 @@ namespace Godot
         public static Transform2D operator *(Transform2D a, Transform2D b) =>
             new Transform2D(a.BasisXform(b.x), a.BasisXform(b.y), a.Xform(b.origin));
 
-        public float Rotation => Mathf.Atan2(x.y, x.x);
         public Vector2 Scale => new Vector2(x.Length(), y.Length());
     }
 
     public static class Mathf
     {
         public const float Pi = (float)Math.PI;
-        public const float Tau = (float)(Math.PI * 2);
         public static float Abs(float s) => Math.Abs(s);
         public static int Abs(int s) => Math.Abs(s);
         public static float Sin(float s) => (float)Math.Sin(s);
@@ -186,7 +173,6 @@ namespace Godot
         public static int Max(int a, int b) => a > b ? a : b;
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
-        public static float Lerp(float from, float to, float w) => from + (to - from) * w;
         public static float PosMod(float a, float b) { float c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static int PosMod(int a, int b) { int c = a % b; return (c < 0 && b > 0) || (c > 0 && b < 0) ? c + b : c; }
         public static bool IsEqualApprox(float a, float b) => a == b || Math.Abs(a - b) < Math.Max(1e-5f * Math.Abs(a), 1e-5f);

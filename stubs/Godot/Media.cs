@@ -37,29 +37,22 @@ namespace Godot
 
     public class AudioStream : Resource { }
     public class AudioStreamOGGVorbis : AudioStream { public bool Loop { get; set; } }
-    public class AudioStreamSample : AudioStream { }
     public class AudioStreamRandomPitch : AudioStream
     {
         public AudioStream AudioStream { get; set; }
-        public float RandomPitch { get; set; } = 1.1f;
     }
 
     public class AudioStreamPlayer : Node
     {
-        private float position;
-
         public AudioStream Stream { get; set; }
         public bool Playing { get; set; }
         public float VolumeDb { get; set; }
         public float PitchScale { get; set; } = 1;
         public string Bus { get; set; } = "Master";
-        public bool Autoplay { get; set; }
         public bool StreamPaused { get; set; }
 
-        public void Play(float fromPosition = 0) { position = fromPosition; Playing = true; }
+        public void Play(float fromPosition = 0) => Playing = true;
         public void Stop() => Playing = false;
-        public void Seek(float toPosition) => position = toPosition;
-        public float GetPlaybackPosition() => position;
     }
 
     public static class AudioServer

@@ -179,11 +179,8 @@ namespace Godot
             foreach (var c in children.ToArray()) c.PropagateNotification(what);
         }
 
-        public static void PrintStrayNodes()
-        {
-            int stray = SceneTree.Current?.CountStrayNodes() ?? 0;
-            if (stray > 0) GD.Print("Stray nodes: " + stray);
-        }
+        /// <summary>Nothing tracks orphaned nodes here, so there is nothing to report.</summary>
+        public static void PrintStrayNodes() { }
 
         internal IEnumerable<Node> Subtree()
         {
@@ -200,8 +197,6 @@ namespace Godot
         }
 
         // ---- GetNode: finds a node, or creates the unwritten scene's node ----
-
-        public bool HasNode(NodePath path) => Find(path) != null;
 
         public Node GetNodeOrNull(NodePath path) => Find(path);
         public T GetNodeOrNull<T>(NodePath path) where T : class => Find(path) as T;
@@ -325,8 +320,6 @@ namespace Godot
     {
         public Vector2 Size { get; set; } = new Vector2(1080, 1920);
         internal Control focused;
-        public Rect2 GetVisibleRect() => new Rect2(Vector2.Zero, Size);
-        public void SetInputAsHandled() { if (GetTree() != null) GetTree().inputHandled = true; }
     }
 
     public class SceneTree : MainLoop
@@ -338,12 +331,10 @@ namespace Godot
         public bool QuitOnGoBack { get; set; } = true;
         public bool Quitting { get; private set; }
         public int FrameCount { get; private set; }
-        internal bool inputHandled;
 
         private readonly List<(Object target, string method, object[] args)> deferred = new List<(Object, string, object[])>();
         private readonly List<Node> deleteQueue = new List<Node>();
         private readonly List<InputEvent> inputQueue = new List<InputEvent>();
-        private readonly HashSet<Node> everCreated = new HashSet<Node>();
 
         public SceneTree()
         {
@@ -355,13 +346,9 @@ namespace Godot
 
         public void Quit(int exitCode = -1) { Quitting = true; }
 
-        public void SetInputAsHandled() { inputHandled = true; }
-
         internal void Defer(Object target, string method, object[] args) => deferred.Add((target, method, args));
 
         internal void QueueDelete(Node node) { if (!deleteQueue.Contains(node)) deleteQueue.Add(node); }
-
-        internal int CountStrayNodes() => 0;
 
         /// <summary>Queues an input event for the next frame, as the window would.</summary>
         public void PushInput(InputEvent ev) => inputQueue.Add(ev);
@@ -373,18 +360,11 @@ namespace Godot
             foreach (var ev in inputQueue.ToArray())
             {
                 inputQueue.Remove(ev);
-                inputHandled = false;
                 var nodes = Root.Subtree().Reverse().ToList();
                 foreach (var n in nodes)
-                {
-                    if (inputHandled) break;
                     if (IsInstanceValid(n) && n.tree == this) n._Input(ev);
-                }
                 foreach (var n in nodes)
-                {
-                    if (inputHandled) break;
                     if (IsInstanceValid(n) && n.tree == this) n._UnhandledInput(ev);
-                }
             }
             var all = Root.Subtree().ToList();
             foreach (var n in all)

@@ -16,14 +16,11 @@ namespace Godot
 
     public class Object : IDisposable
     {
-        public enum ConnectFlags { Deferred = 1, Persist = 2, Oneshot = 4, ReferenceCounted = 8 }
-
         private class Connection
         {
             public Object target;
             public string method;
             public Collections.Array binds;
-            public uint flags;
         }
 
         private Dictionary<string, List<Connection>> connections = new Dictionary<string, List<Connection>>();
@@ -39,7 +36,7 @@ namespace Godot
 
         public void Notification(int what, bool reversed = false) => _Notification(what);
 
-        public Error Connect(string signal, Object target, string method, Collections.Array binds = null, uint flags = 0)
+        public Error Connect(string signal, Object target, string method, Collections.Array binds = null)
         {
             if (!connections.TryGetValue(signal, out var list))
                 connections[signal] = list = new List<Connection>();
@@ -48,14 +45,8 @@ namespace Godot
                 GD.PrintErr("Signal '" + signal + "' is already connected to " + method + ".");
                 return Error.Failed;
             }
-            list.Add(new Connection { target = target, method = method, binds = binds, flags = flags });
+            list.Add(new Connection { target = target, method = method, binds = binds });
             return Error.Ok;
-        }
-
-        public void Disconnect(string signal, Object target, string method)
-        {
-            if (connections.TryGetValue(signal, out var list))
-                list.RemoveAll(c => c.target == target && c.method == method);
         }
 
         public Collections.Array GetSignalConnectionList(string signal)
@@ -80,11 +71,7 @@ namespace Godot
                     if (!IsInstanceValid(c.target)) continue;
                     var all = new List<object>(args);
                     if (c.binds != null) all.AddRange(c.binds);
-                    if ((c.flags & (uint)ConnectFlags.Deferred) != 0)
-                        SceneTree.Current?.Defer(c.target, c.method, all.ToArray());
-                    else
-                        c.target.Call(c.method, all.ToArray());
-                    if ((c.flags & (uint)ConnectFlags.Oneshot) != 0) list.Remove(c);
+                    c.target.Call(c.method, all.ToArray());
                 }
                 return;
             }

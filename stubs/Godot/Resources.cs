@@ -43,9 +43,8 @@ namespace Godot
             Type type;
             string ext = System.IO.Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".tscn" || ext == ".scn") type = typeof(PackedScene);
-            else if (ext == ".png" || ext == ".jpg" || ext == ".svg") type = typeof(StreamTexture);
+            else if (ext == ".png") type = typeof(Texture);
             else if (ext == ".ogg") type = typeof(AudioStreamOGGVorbis);
-            else if (ext == ".wav") type = typeof(AudioStreamSample);
             else if (asked != null && !asked.IsAbstract && typeof(Resource).IsAssignableFrom(asked)) type = asked;
             else type = typeof(Resource);
             res = (Resource)Activator.CreateInstance(type);
@@ -53,7 +52,5 @@ namespace Godot
             cache[path] = res;
             return res;
         }
-
-        public static bool Exists(string path, string typeHint = "") => true;
     }
 }

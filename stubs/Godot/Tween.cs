@@ -34,7 +34,6 @@ namespace Godot
         public void SetActive(bool value) => active = value;
         public bool Start() { active = true; return true; }
         public bool StopAll() { active = false; return true; }
-        public bool ResumeAll() { active = true; return true; }
         public bool RemoveAll() { active = false; entries.Clear(); return true; }
 
         public bool InterpolateProperty(Object @object, NodePath property, object initialVal, object finalVal, float duration,
@@ -105,7 +104,7 @@ namespace Godot
                 case float a when to is float b: return a + (b - a) * w;
                 case Vector2 a when to is Vector2 b: return a + (b - a) * w;
                 case Color a when to is Color b: return a.LinearInterpolate(b, w);
-                case Vector3 a when to is Vector3 b: return a + (b - a) * w;
+                case Vector3 a when to is Vector3 b: return a.LinearInterpolate(b, w);
                 default: return w < 1 ? from : to;
             }
         }
