@@ -236,7 +236,7 @@ namespace BlockMerger
             lockedDirection = direction;
             lockedState = state;
             lockedResults = results;
-            Visuals.addParticlesToBlocksPreMovement(results, state);
+            Visuals.addParticlesToBlocksPreMovement(results, gameState);
             main.movePreviewStarted();
         }
 

@@ -11,13 +11,16 @@ namespace BlockMerger.Tests
     {
         private static SaveState row() => Game.Board(1, new Point(4, 5), (-2, 0, 1, false), (-1, 0, 1, false), (0, 0, 1, false), (1, -2, 1, true));
 
+        /// <summary>A block that slides left into its equal and merges.</summary>
+        private static SaveState slide() => Game.Board(1, new Point(4, 5), (-2, 0, 1, false), (1, 0, 1, false), (1, -2, 1, true));
+
         [Fact]
         public void ASwipeIsPreviewedAndMakesTheSameMoveAsTheKey()
         {
-            var byKey = Game.Start(autosave: row());
+            var byKey = Game.Start(autosave: slide());
             byKey.Run("key ui_left");
 
-            var host = Game.Start(autosave: row());
+            var host = Game.Start(autosave: slide());
             var block = host.State().getObjectAt(1, -2);
             Vector2 start = block.tileNode.Position;
             host.Run("touch " + host.Cell(0, 0));
@@ -30,7 +33,7 @@ namespace BlockMerger.Tests
             Assert.True(block.tileNode.Position.x < start.x);
             Assert.True(host.Main().getPreview(0).Modulate.a > 0);
             Assert.Equal(1, host.Main().progressBarExtra.Value);
-            Assert.True(host.State().getObjectAt(-1, 0).tileNode.tintNode.Modulate.r > 1);
+            Assert.True(host.State().getObjectAt(-2, 0).tileNode.tintNode.Modulate.r > 1);
             Assert.Equal(0, host.State().moveCounter);
 
             host.Run("release " + host.Cell(0, 0, -90));
