@@ -141,13 +141,14 @@ namespace Host
             if (button.Disabled) return "disabled: " + path;
             button.EmitSignal("button_down");
             button.EmitSignal("button_up");
-            button.EmitSignal("pressed");
             // The scene made a button a toggle button where the game listens to its toggled signal.
+            // As in Godot, a toggle button flips and says so before it emits pressed.
             if (button.ToggleMode || button.GetSignalConnectionList("toggled").Count > 0)
             {
                 button.Pressed = !button.Pressed;
                 button.EmitSignal("toggled", button.Pressed);
             }
+            button.EmitSignal("pressed");
             return "clicked: " + path;
         }
 

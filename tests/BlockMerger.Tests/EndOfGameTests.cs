@@ -125,7 +125,8 @@ namespace BlockMerger.Tests
             Assert.True(host.Main().deathScreen.Visible);
 
             var paused = Game.Start(autosave: Game.Board(1, new Point(4, 5), (-2, -2, 1, true), (1, 2, 1, false)));
-            paused.Run("emit PausePanel restartBtnPressed");
+            paused.Run("click %PauseBtn");
+            paused.Run("click %RestartBtn");
             Assert.True(paused.Main().deathScreen.Visible);
         }
 

@@ -44,10 +44,11 @@ namespace BlockMerger.Tests
         public void SettingsToggleAndStaySetAfterARestart()
         {
             var host = Game.Start(autosave: board());
-            host.Run("emit PausePanel muteBtnPressed");
-            host.Run("emit PausePanel muteSfxBtnPressed");
-            host.Run("emit PausePanel vibrateBtnPressed");
-            host.Run("emit PausePanel fullscreenBtnPressed");
+            host.Run("click %PauseBtn");
+            foreach (string button in new[] { "%MuteBtn", "%MuteSfxBtn", "%VibrateBtn", "%FullscreenBtn" })
+                Assert.Equal("clicked: " + button, host.Run("click " + button)[0]);
+            Assert.True(((BaseButton)host.Node("%MuteBtn")).Pressed);
+            Assert.False(((BaseButton)host.Node("%VibrateBtn")).Pressed);
             Assert.True(AudioServer.IsBusMute(AudioServer.GetBusIndex("Music")));
             Assert.True(AudioServer.IsBusMute(AudioServer.GetBusIndex("SFX")));
             Assert.True(OS.WindowFullscreen);
@@ -56,11 +57,14 @@ namespace BlockMerger.Tests
             OS.WindowFullscreen = false;
             var again = new GameHost();
             again.Frames(2);
+            Assert.True(((BaseButton)again.Node("%MuteBtn")).Pressed && ((BaseButton)again.Node("%FullscreenBtn")).Pressed);
             Assert.True(again.Main().configData.muted && again.Main().configData.sfxMuted && again.Main().configData.fullscreen);
             Assert.False(again.Main().configData.vibrationEnabled);
             Assert.True(AudioServer.IsBusMute(AudioServer.GetBusIndex("Music")) && OS.WindowFullscreen);
-            again.Run("emit PausePanel muteBtnPressed");
-            again.Run("emit PausePanel fullscreenBtnPressed");
+            again.Run("click %PauseBtn");
+            again.Run("click %MuteBtn");
+            again.Run("click %FullscreenBtn");
+            Assert.False(((BaseButton)again.Node("%MuteBtn")).Pressed);
             Assert.False(AudioServer.IsBusMute(AudioServer.GetBusIndex("Music")) || OS.WindowFullscreen);
         }
 
@@ -99,16 +103,14 @@ namespace BlockMerger.Tests
         }
 
         [Fact]
-        public void RestartResetAndDebugUnlock()
+        public void DebugUnlockAndResetProgress()
         {
             var host = Game.Start(c => c.unlockedUndos = 4, board());
-            host.Run("emit PausePanel debugUnlock");
+            host.Run("click %PauseBtn");
+            host.Run("click %DebugUnlockBtn");
             Assert.True(host.Main().configData.unlockedPickaxe && host.Main().configData.unlockedFreeze && host.Main().configData.unlockedLink);
 
-            host.Run("emit PausePanel restartBtnPressed");
-            Assert.True(host.Main().deathScreen.Visible);
-
-            host.Run("emit PausePanel resetProgressBtnPressed");
+            host.Run("click %ResetProgressBtn");
             Assert.Equal(0, host.Main().configData.unlockedUndos);
             Assert.Equal(0, new ConfigData().unlockedUndos);
             Assert.False(Game.Exists("blockmerger-autosave"));
@@ -119,29 +121,31 @@ namespace BlockMerger.Tests
         public void LinksOpenAndTheRatingLinkIsOfferedOnce()
         {
             var host = Game.Start(autosave: board());
-            string liked = printed(() => host.Run("emit PausePanel likeBtnPressed"));
+            host.Run("click %PauseBtn");
+            host.Run("click %HeartBtn");
             var cool = (Cool)typeof(Main).GetField("cool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(host.Main());
             Assert.Contains(cool, Cool.HEARTS_ANDROID.Append(Cool.RATE_THIS));
             Assert.Same(cool.loadImage(), host.Main().coolButton.TextureNormal);
-            Assert.Contains("OS.ShellOpen: " + cool.link, printed(() => host.Run("emit PausePanel coolBtnPressed")));
+            Assert.Contains("OS.ShellOpen: " + cool.link, printed(() => host.Run("click %CoolBtn")));
 
             typeof(Main).GetField("cool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(host.Main(), Cool.RATE_THIS);
             host.Run("click %LikeBtn");
             Assert.True(host.Main().configData.rated);
             for (int i = 0; i < 50; i++) Assert.NotSame(Cool.RATE_THIS, Cool.getRandomCool(true));
 
-            Assert.Contains("OS.ShellOpen: https://newsletter.example", printed(() => host.Run("emit PausePanel mailingBtnPressed")));
+            Assert.Contains("OS.ShellOpen: https://newsletter.example", printed(() => host.Run("click %MailingBtn")));
         }
 
         [Fact]
         public void TheReplayIsPostedToTheReplayServer()
         {
             var host = Game.Start(autosave: board());
-            Assert.Contains("http request failed", printed(() => host.Run("emit PausePanel replayBtnPressed")));
+            host.Run("click %PauseBtn");
+            Assert.Contains("http request failed", printed(() => host.Run("click %ReplayBtn")));
 
             using (new ReplayServer.Server())
             {
-                string answer = printed(() => host.Run("emit PausePanel replayBtnPressed"));
+                string answer = printed(() => host.Run("click %ReplayBtn"));
                 Assert.Contains("HTTP CODE: 200", answer);
                 Assert.Contains("Response: {\"seed\":\"" + host.Main().saveState.getRngSeed() + "\",\"moves\":0}", answer);
             }

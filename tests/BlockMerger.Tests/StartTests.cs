@@ -24,25 +24,32 @@ namespace BlockMerger.Tests
         [Fact]
         public void TitleScreenStartsAGameOfTheChosenMode()
         {
-            var host = Game.Start(c => c.unlockedStrictMode = true);
-            host.Run("emit %TitleScreenPanel changeMode {\"chosenMode\":1,\"anchor\":false}");
+            var host = Game.Start(c => { c.unlockedStrictMode = true; c.unlockedAnchorMode = true; });
+            Assert.Equal("clicked: %ModeBtn1", host.Run("click %ModeBtn1")[0]);
             Assert.Equal(SaveState.GROW_STRICT, host.Main().configData.growMode);
+            Assert.Contains("TitleScreenPanel/ChosenModeLabel: Mode: PRECISION", host.Show());
             Assert.Single(host.Node("%PlaceholderForBoard").GetChildren().Cast<Node>(), n => n is TileNode);
+            host.Run("click %AnchorToggle");
+            Assert.Equal(1, host.Main().configData.anchorCount);
 
-            host.Run("emit %TitleScreenPanel startTheGame {\"chosenMode\":1,\"anchor\":false}");
+            host.Run("click %StartBtn");
             Assert.False(((Control)host.Node("%TitleScreenPanel")).Visible);
             Assert.Equal(new Point(4, 4), host.State().gridSize);
             Assert.Equal(SaveState.GROW_STRICT, Game.SavedGame().growMode);
+            Assert.Equal(1, Game.SavedGame().startAnchor);
 
-            host.Run("emit %TitleScreenPanel startTheGame {\"chosenMode\":0,\"anchor\":false}");
-            Assert.Equal(new Point(2, 3), host.State().gridSize);
+            var locked = Game.Start();
+            Assert.Equal("disabled: %ModeBtn1", locked.Run("click %ModeBtn1")[0]);
+            Assert.Equal("not visible: %AnchorToggle", locked.Run("click %AnchorToggle")[0]);
+            locked.Run("click %StartBtn");
+            Assert.Equal(new Point(2, 3), locked.State().gridSize);
         }
 
         [Fact]
         public void KeysMoveTheBoardAndTheAutosaveFollows()
         {
             var host = Game.Start();
-            host.Run("emit %TitleScreenPanel startTheGame {\"chosenMode\":0,\"anchor\":false}");
+            host.Run("click %StartBtn");
             host.Frames(30);
             string key = Game.ValidKey(host.State());
             int blocks = host.State().getBlocks().Count;

@@ -16,7 +16,7 @@ namespace BlockMerger.Tests
         public void TheHintButtonOpensThePendingTutorialsInTurn()
         {
             var host = Game.Start();
-            host.Run("emit %TitleScreenPanel startTheGame {\"chosenMode\":0,\"anchor\":false}");
+            host.Run("click %StartBtn");
             Assert.True(host.Main().hintBtn.Visible);
             Assert.Equal("!", host.Main().hintInfoLabel.Text);
             host.Main().enqueueTutorialPopup(ConfigData.TUT_PEEEK, false);
@@ -86,7 +86,7 @@ namespace BlockMerger.Tests
             host.Node("PausePanel").AddChild(glossary);
             host.Run("click %PauseBtn");
             Assert.False(glossary.Visible);
-            host.Run("emit PausePanel debugUnlock");
+            host.Run("click %DebugUnlockBtn");
             host.Run("click %PauseBtn");
             host.Run("click %PauseBtn");
             Assert.True(glossary.Visible);
