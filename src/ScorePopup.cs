@@ -82,7 +82,7 @@ public class ScorePopup : Control
         // log10 gives the index of the highest digit: 345 gives about 2.54, so slots 0..2 are
         // shown. It is -infinity for 0 (handled below) and NaN for negatives, and then only slot 0
         // is shown.
-        var logScore = Math.Log(score, 10);
+        var logScore = Math.Log10(score);
 
         for (int i = 0; i < LIMIT; i++)
         {

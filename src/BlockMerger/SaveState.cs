@@ -261,7 +261,7 @@ namespace BlockMerger {
 
 		/// <summary>
 		/// Keeps only the newest gameStatesToKeep states, in their original order; moveHistory is
-		/// copied in full regardless, and skipToolScore is the same array, not a copy.
+		/// copied in full regardless, and skipToolScore is copied into an array of its own.
 		/// </summary>
 		public static SaveState deepCopy(SaveState saveStateToCopy, int gameStatesToKeep, bool copyGodotNodes) {
 			var newSaveState = new SaveState();
@@ -281,7 +281,7 @@ namespace BlockMerger {
 			newSaveState.endTime = saveStateToCopy.endTime;
 			newSaveState.flavour = saveStateToCopy.flavour;
 			newSaveState.status = saveStateToCopy.status;
-			newSaveState.skipToolScore = saveStateToCopy.skipToolScore;
+			newSaveState.skipToolScore = (bool[])saveStateToCopy.skipToolScore.Clone();
 
 			// MD
 			newSaveState.moveHistory.AddRange(saveStateToCopy.moveHistory);

@@ -64,15 +64,45 @@ namespace BlockMerger.Tests
         [Fact]
         public void WithASignatureNoNameIsAskedAndAnEqualRunIsNotStoredTwice()
         {
-            var host = Game.Start(c => { c.autoFillSignature = true; c.lastUsedName = "Bo"; }, stuck());
+            // Everything is unlocked, but the run was begun while the tools were still locked.
+            void signedAndUnlocked(ConfigData c)
+            {
+                c.autoFillSignature = true;
+                c.lastUsedName = "Bo";
+                c.unlockedUndos = 8;
+                c.unlockedPickaxe = c.unlockedFreeze = c.unlockedLink = true;
+                c.unlockedStrictMode = c.unlockedAnchorMode = c.unlockedMergePriority = true;
+            }
+            SaveState run()
+            {
+                var save = stuck();
+                save.skipToolScore = new[] { true, true, true };
+                return save;
+            }
+            int scoreOf(SaveState save) => new ScoreGameList.ScoreVector(save.current(), save.skipToolScore).finalScore;
+
+            var host = Game.Start(signedAndUnlocked, run());
             showResult(host);
             host.Run("wait 3");
             Assert.False(host.Main().enterNamePopup.Visible);
             host.Run("key ui_accept");
             var highscores = Storage.loadFromFileRaw<ScoreGameList>("blockmerger-highscore");
-            Assert.Equal("Bo", highscores.gamesPerCategory.Values.First()[0].name);
+            var first = highscores.gamesPerCategory.Values.First()[0];
+            Assert.Equal("Bo", first.name);
+            for (int i = 0; i < 2; i++)
+            {
+                host.Run("wait 2");
+                host.Run("key ui_accept");
+            }
+            host.Run("wait 1");
+            Assert.Equal("clicked: %StartBtn", host.Run("click %StartBtn")[0]);
+            host.Run("click %PauseBtn");
+            host.Run("click %RestartBtn");
+            var both = Storage.loadFromFileRaw<ScoreGameList>("blockmerger-highscore").gamesPerCategory.Values.First();
+            Assert.Equal(2, both.Count);
+            Assert.Equal(scoreOf(first), scoreOf(both[0]));
 
-            var again = Game.Start(c => { c.autoFillSignature = true; c.lastUsedName = "Bo"; }, stuck());
+            var again = Game.Start(signedAndUnlocked, run());
             Storage.saveToFile("blockmerger-highscore", highscores);
             again.Main().loadHighScore();
             showResult(again);

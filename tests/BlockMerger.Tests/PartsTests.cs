@@ -66,6 +66,11 @@ namespace BlockMerger.Tests
             Assert.Same(ScoreCounter.numTex(5), digit(1).Texture);
             Assert.Same(ScoreCounter.numTex(3), digit(3).Texture);
 
+            popup.showScore(1000);
+            Assert.True(digit(4).Visible);
+            Assert.Same(ScoreCounter.numTex(1), digit(4).Texture);
+            Assert.Same(ScoreCounter.numTex(0), digit(1).Texture);
+
             popup.showScore(0);
             Assert.True(digit(1).Visible);
             Assert.False(digit(2).Visible);
