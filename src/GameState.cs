@@ -520,7 +520,7 @@ public class GameState : Saveable
 
 				spawnList.Add(chosenPatch + new Point(1, 1));
 			} else if (validSpawnPositions.Count > 32 && validSpawnPositions.Count % 4 == 0 && (missingRightHalfSpawn.Count > 0 || missingBottomHalfSpawn.Count > 0)) {
-				if (rng.Randi()%2 == 0 && missingRightHalfSpawn.Count > 0) {
+				if ((rng.Randi()%2 == 0 || missingBottomHalfSpawn.Count == 0) && missingRightHalfSpawn.Count > 0) {
 					var chosenPoint = randomFromArray(missingRightHalfSpawn);
 					spawnList.Add(chosenPoint);
 					spawnList.Add(chosenPoint + new Point(1, 0));

@@ -3108,7 +3108,7 @@ public class Main : Control, PresentationLayer
                 {
                     // A second valid link tap shifts the pair. The previous release point becomes
                     // the origin, and the new tap becomes the release.
-                    if (pickedToolLocation && toolTime == Tool.LINK && validLinkPoints(gridPoint, hammeredPoint))
+                    if (pickedToolLocation && toolTime == Tool.LINK && validLinkPoints(gridPoint, hammerReleasePoint))
                     {
                         hammeredPoint = hammerReleasePoint;
                         hammeredBlock = hammeredBlock2;

@@ -31,6 +31,9 @@ public class RegTest : Control
         "goldenBlocks",
         "anchorBlocks",
         "frozenBlocks",
+        "blockData",
+        "blockConnectionData",
+        "lastMove",
     };
 
     SaveState saveState;
@@ -134,9 +137,9 @@ public class RegTest : Control
             return thingToCompare1.Equals(thingToCompare2);
         }
 
-        // Differences are printed but the result is still true, so a nested mismatch is only
-        // logged.
-        foreach (FieldInfo field in GetDifferences(thingToCompare1, thingToCompare2))
+        // Differences are printed, and any of them makes the result false.
+        List<FieldInfo> differences = GetDifferences(thingToCompare1, thingToCompare2);
+        foreach (FieldInfo field in differences)
         {
             GD.Print("Different (Type: " + thingToCompare1.GetType() + ") Field: " + field);
             GD.Print(thingToCompare1.GetType().GetField(field.Name)?.GetValue(thingToCompare1));
@@ -144,7 +147,7 @@ public class RegTest : Control
 
         }
 
-        return true;
+        return differences.Count == 0;
     }
 
     public static List<FieldInfo> GetDifferences(object test1, object test2)

@@ -120,6 +120,7 @@ namespace BlockMerger {
 				// check highest golds, and if those are equal their golds, proceed step by step
 				// see loop if unclear, checks equality of the same value and proceeds to the next lowest value on equality
 				result = x.highestGoldBlock.CompareTo(y.highestGoldBlock);
+				if(result != 0) return result;
 				if(result == 0 && x.goldCount > 0) {
 					for(var i = x.highestGoldBlock ; i >= 1 ; i--) {
 						x.goldValues.TryGetValue(i, out var xCount);
@@ -280,10 +281,11 @@ namespace BlockMerger {
 			foreach(var item in leaderboardWithScore) {
 				// IndexOf uses reference equality here, which finds the potential run added by
 				// findListForHighscoreOfCategory.
-				rank = item.Value.IndexOf(potentialHighscore);
+				var index = item.Value.IndexOf(potentialHighscore);
 				// if in the 10 best = new highscore. 10 saved games per category.
-				if(rank >= 0 && rank < MAX_GAMES_PER_CATEGORY_OF_LOCAL_LEADERBOARD) {
+				if(index >= 0 && index < MAX_GAMES_PER_CATEGORY_OF_LOCAL_LEADERBOARD) {
 					variant = item.Key;
+					rank = index;
 					newHighscore = true;
 				}
 			}

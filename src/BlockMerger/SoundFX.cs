@@ -173,7 +173,8 @@ public class SoundFX : Resource
 
         /// <summary>
         /// Throws on an empty pool. After a full pass the order is reshuffled, so repeated triggers
-        /// of a pooled sound do not cycle in a fixed order.
+        /// of a pooled sound do not cycle in a fixed order; the player just handed out goes last,
+        /// where prev() finds it.
         /// </summary>
         public AudioStreamPlayer next() {
             AudioStreamPlayer player = audioStreamPlayers[polyphonyIndex];
@@ -181,13 +182,15 @@ public class SoundFX : Resource
             if (polyphonyIndex >= audioStreamPlayers.Count) {
                 polyphonyIndex = 0;
                 audioStreamPlayers.Shuffle();
+                audioStreamPlayers.Remove(player);
+                audioStreamPlayers.Add(player);
             }
             return player;
         }
 
 		/// <summary>
-		/// Before any next() call, or right after a wrap to 0, this returns the last list entry;
-		/// after a reshuffle that is not necessarily the player most recently handed out.
+		/// Before any next() call, or right after a wrap to 0, this returns the last list entry,
+		/// which after a reshuffle is the player most recently handed out.
 		/// </summary>
 		public AudioStreamPlayer prev()
 		{

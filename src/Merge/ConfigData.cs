@@ -296,7 +296,7 @@ namespace Merge
             ladder.Add(new LadderStep(LadderUnlock.UNDO_4,  3000,  "Undo x4", "gfx/menu/Revert", UNLOCK_SOMETHING));
             ladder.Add(new LadderStep(LadderUnlock.LINK,    4000,  "Link", "gfx/menu/numbers20", UNLOCK_LINK));
             ladder.Add(new LadderStep(LadderUnlock.MERGE_PRIORITY, 6000,  "Merge Priority", "gfx/menu/plus", UNLOCK_MERGE_PRIO));
-            ladder.Add(new LadderStep(LadderUnlock.UNDO_8,  8000,  "Undo x4", "gfx/menu/Revert", UNLOCK_SOMETHING));
+            ladder.Add(new LadderStep(LadderUnlock.UNDO_8,  8000,  "Undo x8", "gfx/menu/Revert", UNLOCK_SOMETHING));
             
             
             // Each step records the previous step's threshold, e.g. Pickaxe gets 10 from Undo; the

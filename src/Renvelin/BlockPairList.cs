@@ -57,14 +57,14 @@ namespace Renvelin
         }
 
         /// <summary>
-        /// Duplicate check runs before ordering, so a reversed pair can slip past and be added
-        /// twice. Each add costs a linear scan.
+        /// Duplicate check runs before ordering, so it looks for the pair in both orders. Each add
+        /// costs a linear scan.
         /// </summary>
         public void addPair(TileBlock a, TileBlock b)
         {
             foreach(BlockPair pair in pairs)
             {
-                if(pair.equalTo(a,b))
+                if(pair.equalTo(a,b) || pair.equalTo(b,a))
                 {
                     return;
                 }

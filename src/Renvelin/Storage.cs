@@ -106,11 +106,9 @@ namespace Renvelin {
                     var newKey = convertToSaveableFormatRecursive(i, i.GetType());
                     var valueToSave = dict[i];
                     
-                    // We don't support null at the moment as that value would need to be handled.
-                    //  ie a saveables value is right now just casted with no null check.
-                    //  There is also no warning for this and the behavior is just undefined.
+                    // A null value is stored as null, and loads back as null.
                     
-                    var newValue = convertToSaveableFormatRecursive(valueToSave, valueToSave.GetType());
+                    var newValue = convertToSaveableFormatRecursive(valueToSave, valueToSave?.GetType());
                     
                     stuffToReturn.Add((string) newKey, newValue);
                 }
@@ -297,7 +295,7 @@ namespace Renvelin {
                 
                 foreach (var k in dictValue.Keys) {
                     var key = parseTypeForLoadingGenericRecursive(k, keyType);
-                    var itemValue = parseTypeForLoadingGenericRecursive(dictValue[k],valueType);
+                    var itemValue = dictValue[k] == null ? null : parseTypeForLoadingGenericRecursive(dictValue[k],valueType);
                     
                     thing.Add(key,itemValue);
                 }
@@ -355,10 +353,13 @@ namespace Renvelin {
         }
         
         public static void saveToFile<T>(string filename, T objectToSave) where T : Saveable {
+            // The text is built before the file is opened, so a save that throws leaves the old
+            // file as it was.
+            string text = saveToString(objectToSave);
             File file = new File();
             file.Open("user://" + filename + ".save", File.ModeFlags.Write);
             
-            file.StoreLine(saveToString(objectToSave));
+            file.StoreLine(text);
             file.Close();
         }
         
@@ -417,6 +418,7 @@ namespace Renvelin {
             
             file.Open("user://" + filenameWithExtension, File.ModeFlags.Read);
             string assetText = file.GetAsText(true);
+            file.Close();
             
             // Permissions are requested before the downloads folder is written. The results are
             // only printed, and the write is attempted either way.
@@ -441,14 +443,16 @@ namespace Renvelin {
         }
 
         /// <summary>
-        /// Reads a file by name from the downloads folder and returns its raw text;
-        /// loadFromStringRaw can turn that text into an object.
+        /// Reads a file by name from the downloads folder and returns its raw text, or null when it
+        /// can't be opened; loadFromStringRaw can turn that text into an object.
         /// </summary>
         public static string loadFromExternalStorage(string filenameWithExtension) {
             OS.RequestPermissions();
             var path = OS.GetSystemDir(OS.SystemDir.Downloads);
             File file = new File();
-            file.Open(path + "/" + filenameWithExtension, File.ModeFlags.Read);
+            if (file.Open(path + "/" + filenameWithExtension, File.ModeFlags.Read) != Error.Ok) {
+                return null;
+            }
             string assetText = file.GetAsText(true);
             file.Close();
 

@@ -33,11 +33,14 @@ namespace BlockMerger.Tests
         [Fact]
         public void AStuckGameIsTalliedNamedAndRanked()
         {
-            var host = Game.Start(autosave: stuck());
+            var save = stuck();
+            save.current().undosUsed = 1;
+            var host = Game.Start(autosave: save);
             showResult(host);
             host.Run("touch 10 10");
             Assert.Equal(6, host.Main().tween.PlaybackSpeed);
             host.Run("wait 2");
+            Assert.True(((Control)host.Node("HUD/ScoreStuff/HighScorePokal2")).Visible);
             int tally = new ScoreGameList.ScoreVector(host.State(), host.Main().saveState.skipToolScore).rawScore;
             Assert.Equal(host.Main().scoreTally.ToString(), score(host));
             Assert.True(host.Main().scoreTally > 0);

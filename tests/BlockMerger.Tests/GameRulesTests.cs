@@ -64,6 +64,20 @@ namespace BlockMerger.Tests
             Assert.Equal(2, state.getBlocks().Count);
             Assert.Equal(1, state.moveCounter);
             Assert.Equal(MoveAction.swipeAction(Point.LEFT, false), state.lastMove.action);
+
+            // 48 free cells in rows of gold with no free cell above or below: the spawned pair lies side by side, whatever the random bit.
+            for (ulong seed = 1; seed <= 4; seed++)
+            {
+                var stripes = board(10);
+                for (int y = -5; y < 5; y += 2)
+                    for (int x = -5; x < 5; x++) stripes.spawnCompositeBlock(x, y, 1, true, false);
+                stripes.spawnCompositeBlock(3, -4, 1, true, false);
+                stripes.spawnCompositeBlock(4, -4, 1, true, false);
+                stripes.rng.Seed = seed;
+                var pair = Assert.Single(stripes.movePlayer(Point.LEFT, false, default(Point), false).spawnedTiles).tiles;
+                Assert.Equal(2, pair.Count);
+                Assert.Equal(pair[0].y, pair[1].y);
+            }
         }
 
         [Fact]
@@ -107,6 +121,12 @@ namespace BlockMerger.Tests
             Assert.Equal(1, prioritised.getObjectAt(-2, 0).value);
             Assert.Same(prioritised.getObjectAt(-1, 0), prioritised.getObjectAt(0, 0));
             Assert.Equal(MoveAction.swipeAction(Point.LEFT, true), prioritised.lastMove.action);
+
+            var pairs = new BlockPairList(new TileBlockDirectionalComp(Point.LEFT));
+            var blocks = three();
+            pairs.addPair(blocks.getObjectAt(-2, 0), blocks.getObjectAt(-1, 0));
+            pairs.addPair(blocks.getObjectAt(-1, 0), blocks.getObjectAt(-2, 0));
+            Assert.Single(pairs.pairs);
         }
 
         [Fact]

@@ -103,11 +103,18 @@ namespace BlockMerger.Tests
             Assert.Equal(new List<Point> { new Point(3, 4) }, moved);
             Assert.Throws<System.Exception>(() => grid.getPositionOfObject("b"));
 
+            grid.moveObject(5, 5, 6, 6);
             Storage.saveToFile("grid", grid);
             var loaded = Storage.loadFromFileRaw<Grid<string>>("grid");
             Assert.Equal("a", loaded.getObjectAt(new Point(3, 4)));
             Assert.Equal("a", loaded.removeObjectAt(3, 4));
-            Assert.Empty(loaded.getDict());
+            Assert.Equal(new[] { new Point(6, 6) }, loaded.getDict().Keys);
+
+            // A save that can't be written leaves the last one whole.
+            var unsaveable = new Grid<Dictionary<int, string>>();
+            unsaveable.addObjectAt(new Dictionary<int, string> { { 1, "x" } }, 0, 0);
+            Assert.ThrowsAny<System.Exception>(() => Storage.saveToFile("grid", unsaveable));
+            Assert.Equal("a", Storage.loadFromFileRaw<Grid<string>>("grid").getObjectAt(3, 4));
         }
 
         [Fact]

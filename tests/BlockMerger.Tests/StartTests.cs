@@ -19,6 +19,15 @@ namespace BlockMerger.Tests
             Assert.Equal(1, host.Main().configData.growMode);
             Assert.Contains(host.Node("sfx").GetChildren().Cast<Node>().SelectMany(n => n.GetChildren().Cast<Node>().Prepend(n)),
                 n => n is AudioStreamPlayer p && p.Playing);
+
+            // A pooled loop started and stopped again and again: stop reaches the player just started, also when the pool wraps.
+            var loop = host.Main().soundFx.soundEffectPlayers[SoundFX.PRE_MERGE_LOOP].audioStreamPlayers;
+            for (int i = 0; i < 40; i++)
+            {
+                host.Main().playSound(SoundFX.PRE_MERGE_LOOP);
+                host.Main().stopSound(SoundFX.PRE_MERGE_LOOP);
+                Assert.DoesNotContain(loop, p => p.Playing);
+            }
         }
 
         [Fact]

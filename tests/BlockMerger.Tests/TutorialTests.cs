@@ -90,6 +90,13 @@ namespace BlockMerger.Tests
             host.Run("click %PauseBtn");
             host.Run("click %PauseBtn");
             Assert.True(glossary.Visible);
+
+            // Once freed, a glossary tutorial is no longer reached by a pause.
+            glossary.QueueFree();
+            host.Run("wait 0.1");
+            host.Run("click %PauseBtn");
+            Assert.DoesNotContain(glossary, TutBase.conditionalTuts);
+            Assert.DoesNotContain(glossary.tween, TutBase.pauseTweens);
         }
     }
 }

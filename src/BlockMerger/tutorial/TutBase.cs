@@ -59,10 +59,12 @@ namespace BlockMerger.tutorial {
 		}
 
 		/// <summary>
-		/// Lists are static, so tutorials stay registered across all instances; the null check
-		/// tolerates entries whose tween is null.
+		/// Lists are static, so tutorials stay registered across all instances; entries that have
+		/// been freed (or are null) are dropped first.
 		/// </summary>
 		public static void onGamePaused(bool paused) {
+			pauseTweens.RemoveAll(t => !IsInstanceValid(t));
+			conditionalTuts.RemoveAll(t => !IsInstanceValid(t));
 			foreach (var t in pauseTweens) {
 				t?.SetActive(paused);
 			}

@@ -39,7 +39,7 @@ namespace BlockMerger.tutorial{
             blockB.id = 2;//so it merges (not great code)
             var dZ = new List<Point>();dZ.Add(new Point(1,1));
             blockC = new TileBlock(dZ);blockC.value = 1;
-            blockB.id = 3;
+            blockC.id = 3;
 
             var mergedTiles = new List<Point>();mergedTiles.Add(new Point(-1,-1));mergedTiles.Add(new Point(-1,1));
             blockMergeResult = new TileBlock(mergedTiles);
