@@ -676,19 +676,19 @@ public class GameState : Saveable
 	{
 		if (golden)
 		{
-			actualId += 1000;
+			actualId += TileBlock.GOLD_ID;
 		}
 		if (anchor)
 		{
-			actualId += 2000;
+			actualId += TileBlock.ANCHOR_ID;
 		}
 		if (frozen)
 		{
-			actualId += 4000;
+			actualId += TileBlock.FROZEN_ID;
 		}
 		if (goop)
 		{
-			actualId += 8000;
+			actualId += TileBlock.GOOP_ID;
 		}
 		return actualId;
 	}
@@ -963,7 +963,7 @@ public class GameState : Saveable
 			TileBlock frozenBlock = block.copy();
 			// These flag offsets assume the block was not already frozen or gooped. canBeFrozen is
 			// the guard that decides this.
-			frozenBlock.id += 4000;
+			frozenBlock.id += TileBlock.FROZEN_ID;
 			frozenBlock.frozen = true;
 			theBlocks.Remove(block);
 			theBlocks.Add(frozenBlock);
@@ -1008,7 +1008,7 @@ public class GameState : Saveable
 			TileBlock frozenBlock = block.copy();
 			// Removes the frozen offset. A result of zero or less means the id never carried the
 			// frozen flag.
-			frozenBlock.id -= 4000;
+			frozenBlock.id -= TileBlock.FROZEN_ID;
 			if (frozenBlock.id <= 0)
 			{
 				throw new Exception("Frozen block has wrong id.");
@@ -1253,7 +1253,7 @@ public class GameState : Saveable
 		if (block != null && block.canBeFrozen())
 		{
 			TileBlock goopBlock = block.copy();
-			goopBlock.id += 8000;
+			goopBlock.id += TileBlock.GOOP_ID;
 			goopBlock.goop = true;
 			theBlocks.Remove(block);
 			theBlocks.Add(goopBlock);

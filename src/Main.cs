@@ -493,75 +493,75 @@ public class Main : Control, PresentationLayer
         if (configData.tutorialShouldBeShown(tutorialMessage) || alwaysShow)
         {
             string sceneName = "tut_merge";
-            if (tutorialMessage == 1)
+            if (tutorialMessage == ConfigData.TUT_SWIPE)
             {
                 sceneName = "tut_swipe";
             }
-            else if (tutorialMessage == 1024)
+            else if (tutorialMessage == ConfigData.TUT_UNDOS)
             {
                 sceneName = "tut_undo";
             }
-            else if (tutorialMessage == 128)
+            else if (tutorialMessage == ConfigData.TUT_PEEEK)
             {
                 sceneName = "tut_peek";
             }
-            else if (tutorialMessage == 256)
+            else if (tutorialMessage == ConfigData.TUT_PRIO1)
             {
                 sceneName = "tut_tap";
             }
-            else if (tutorialMessage == -2)
+            else if (tutorialMessage == ConfigData.UNLOCK_PICKAXE)
             {
                 sceneName = "tut_unlock_hammer";
             }
-            else if (tutorialMessage == -3)
+            else if (tutorialMessage == ConfigData.UNLOCK_FREEZE)
             {
                 sceneName = "tut_unlock_freeze";
             }
-            else if (tutorialMessage == -4)
+            else if (tutorialMessage == ConfigData.UNLOCK_ANCHOR)
             {
                 sceneName = "tut_unlock_anchor";
             }
-            else if (tutorialMessage == -5)
+            else if (tutorialMessage == ConfigData.UNLOCK_GOLD)
             {
                 sceneName = "tut_unlock_gold";
             }
-            else if (tutorialMessage == -6)
+            else if (tutorialMessage == ConfigData.UNLOCK_SIZE8)
             {
                 sceneName = "tut_unlock_size8";
             }
-            else if (tutorialMessage == -7)
+            else if (tutorialMessage == ConfigData.UNLOCK_SIZE16)
             {
                 sceneName = "tut_unlock_size16";
             }
-            else if (tutorialMessage == 16)
+            else if (tutorialMessage == ConfigData.TUT_HAMER)
             {
                 sceneName = "tut_hammer_1";
             }
-            else if (tutorialMessage == 32)
+            else if (tutorialMessage == ConfigData.TUT_FREZE)
             {
                 sceneName = "tut_freeze_1";
             }
-            else if (tutorialMessage == 64)
+            else if (tutorialMessage == ConfigData.TUT_BREAK)
             {
                 sceneName = "tut_freeze_2";
             }
-            else if (tutorialMessage == 4)
+            else if (tutorialMessage == ConfigData.TUT_MERG2)
             {
                 sceneName = "tut_merge2";
             }
-            else if (tutorialMessage == 2048)
+            else if (tutorialMessage == ConfigData.TUT_ANCHO)
             {
                 sceneName = "tut_anchor";
             }
-            else if (tutorialMessage == 4096)
+            else if (tutorialMessage == ConfigData.TUT_STRIC)
             {
                 sceneName = "tut_strict";
             }
-            else if (tutorialMessage == 8192)
+            else if (tutorialMessage == ConfigData.TUT_LINKS)
             {
                 sceneName = "tut_link_1";
             }
-            else if (tutorialMessage == 16384)
+            else if (tutorialMessage == ConfigData.TUT_LINK2)
             {
                 sceneName = "tut_link_2";
             }
@@ -746,7 +746,7 @@ public class Main : Control, PresentationLayer
             saveState.skipToolScore[i] = !configData.isToolUnlocked(GameState.TOOL_LIST[i]);
         }
 
-        if (!enqueueTutorialPopup(1, false))
+        if (!enqueueTutorialPopup(ConfigData.TUT_SWIPE, false))
         {
             updateHintBtn(false);
         }
@@ -1673,9 +1673,9 @@ public class Main : Control, PresentationLayer
 
         // The peek tutorial is queued after the first normal move that merges anything.
         if (twistResult == 0 && moveResult.moveHappened && moveResult.mergeHappened &&
-            configData.tutorialShouldBeShown(128))
+            configData.tutorialShouldBeShown(ConfigData.TUT_PEEEK))
         {
-            tween.InterpolateCallback(this, 0.3f, nameof(enqueueTutorialPopup), 128, false);
+            tween.InterpolateCallback(this, 0.3f, nameof(enqueueTutorialPopup), ConfigData.TUT_PEEEK, false);
         }
     }
 
@@ -2897,7 +2897,7 @@ public class Main : Control, PresentationLayer
             // finished.
             if (toolTime == Tool.FREEZE)
             {
-                tween.InterpolateCallback(this, 2.5f, nameof(enqueueTutorialPopup), 64,
+                tween.InterpolateCallback(this, 2.5f, nameof(enqueueTutorialPopup), ConfigData.TUT_BREAK,
                     false);
                 tween.Start();
             }
@@ -4744,33 +4744,33 @@ public class Main : Control, PresentationLayer
         stopSound("tadatada.ogg");
         // Closing an unlock popup opens its matching tutorial. Otherwise the unlock flow resumes,
         // or the next pending tutorial appears.
-        if (tutorialSequence.tutorialIndex == -2)
+        if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_PICKAXE)
         {
-            showTutorialPopup(16, true);
+            showTutorialPopup(ConfigData.TUT_HAMER, true);
         }
-        else if (tutorialSequence.tutorialIndex == -3)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_FREEZE)
         {
-            showTutorialPopup(32, true);
+            showTutorialPopup(ConfigData.TUT_FREZE, true);
         }
-        else if (tutorialSequence.tutorialIndex == -8)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_UNDO)
         {
-            showTutorialPopup(1024, true);
+            showTutorialPopup(ConfigData.TUT_UNDOS, true);
         }
-        else if (tutorialSequence.tutorialIndex == -11)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_MERGE_PRIO)
         {
-            showTutorialPopup(256, true);
+            showTutorialPopup(ConfigData.TUT_PRIO1, true);
         }
-        else if (tutorialSequence.tutorialIndex == -4)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_ANCHOR)
         {
-            showTutorialPopup(2048, true);
+            showTutorialPopup(ConfigData.TUT_ANCHO, true);
         }
-        else if (tutorialSequence.tutorialIndex == -10)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_STRICT)
         {
-            showTutorialPopup(4096, true);
+            showTutorialPopup(ConfigData.TUT_STRIC, true);
         }
-        else if (tutorialSequence.tutorialIndex == -9)
+        else if (tutorialSequence.tutorialIndex == ConfigData.UNLOCK_LINK)
         {
-            showTutorialPopup(8192, true);
+            showTutorialPopup(ConfigData.TUT_LINKS, true);
         }
         else if (uiState == UIState.UNLOCKED_SOMETHING)
         {

@@ -59,7 +59,7 @@ public class TutAnchor : TutBase
 		handSprite = board.GetNode<Node2D>("Hand");
 		Vector2 handSpriteInitialPosition = handSprite.Position;
 		
-		gridView = new GridView(self, board, 32);
+		gridView = new GridView(self, board, Main.NATIVE_TILE_SIZE);
 		
 		Visuals.spawnFloor(Visuals.spawnFloorNode(board), 0, 0, 4, 4);
 		

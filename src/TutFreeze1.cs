@@ -62,7 +62,7 @@ public class TutFreeze1 : TutBase
 		handSprite = board.GetNode<Node2D>("Hand");
 		Vector2 handSpriteInitialPosition = handSprite.Position;
 		
-		gridView = new GridView(self, board, 32);
+		gridView = new GridView(self, board, Main.NATIVE_TILE_SIZE);
 		
 		// The floor is five columns wide because block B starts in the last column (3) and slides
 		// one further, to column 4.

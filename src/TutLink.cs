@@ -37,7 +37,7 @@ public class TutLink : TutBase
 		board = GetNode<Node2D>("AnimationContainer");
 		
 		TutLink self = this;
-		gridView = new GridView(self, board, 32);
+		gridView = new GridView(self, board, Main.NATIVE_TILE_SIZE);
 
 		// Blocks and the signal are created once. Only the first player is connected, so the
 		// finish logic runs once per clip, not twice.

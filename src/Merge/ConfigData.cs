@@ -88,8 +88,8 @@ namespace Merge
         {
             // Buses are looked up by name, so these strings must match the audio bus layout; muted
             // controls only the Music bus.
-            AudioServer.SetBusMute(AudioServer.GetBusIndex("SFX"), sfxMuted);
-            AudioServer.SetBusMute(AudioServer.GetBusIndex("Music"), muted);
+            AudioServer.SetBusMute(AudioServer.GetBusIndex(SoundFX.SFX_BUS), sfxMuted);
+            AudioServer.SetBusMute(AudioServer.GetBusIndex(SoundFX.MUSIC_BUS), muted);
         }
 
         public void refreshFullscreen()

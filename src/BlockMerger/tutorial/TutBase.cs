@@ -133,7 +133,7 @@ namespace BlockMerger.tutorial {
 			var animationContainer = GetNode<Node2D>("AnimationContainer");
 			var tt = this;
 			animatedSprite = animationContainer.GetNode<AnimatedSprite>("PhoneHand");
-			gridView = new GridView(tt, animationContainer, 32);
+			gridView = new GridView(tt, animationContainer, Main.NATIVE_TILE_SIZE);
 
 
 			var tm = Visuals.spawnFloorNode(animationContainer);

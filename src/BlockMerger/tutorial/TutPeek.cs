@@ -67,7 +67,7 @@ namespace BlockMerger.tutorial{
                 animContainer.AddChild(previewNode);
             }
 
-            this.gridView = new GridView(this,animContainer,32);
+            this.gridView = new GridView(this,animContainer,Main.NATIVE_TILE_SIZE);
             Visuals.spawnFloor(Visuals.spawnFloorNode(animContainer), -1,-1,2,2);
 
             //what we're gonna do is

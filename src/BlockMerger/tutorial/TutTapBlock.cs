@@ -49,7 +49,7 @@ namespace BlockMerger.tutorial{
             handSprite = animContainer.GetNode<Node2D>("Hand");
             var normalHandPos = handSprite.Position;
 
-            this.gridView = new GridView(this,animContainer,32);
+            this.gridView = new GridView(this,animContainer,Main.NATIVE_TILE_SIZE);
             Visuals.spawnFloor(Visuals.spawnFloorNode(animContainer), -1,-1,2,2);
 
 
