@@ -1224,9 +1224,9 @@ public class Main : Control, PresentationLayer
                         // is a quarter of the bar's filled width and the vertical spread is a
                         // quarter of its height.
                         double lostBonusOfBar =
-                            ((Control)progressBar).GetGlobalRect().Size.x *
+                            progressBar.GetGlobalRect().Size.x *
                             (oldCurTiles / oldTargetTiles);
-                        float height = ((Control)progressBar).GetGlobalRect().Size.y;
+                        float height = progressBar.GetGlobalRect().Size.y;
                         globalTargetPosition += Vector2.Left * (float)GD.RandRange(-lostBonusOfBar, lostBonusOfBar) / 4;
                         globalTargetPosition += Vector2.Up * (float)GD.RandRange(-height, height) / 4;
 
@@ -1280,12 +1280,12 @@ public class Main : Control, PresentationLayer
             // Marker position before growth, measured against the old target. After growth, posX2
             // is measured against the new target. The halving is used because the bar's RectSize
             // appears to be twice its drawn size.
-            float posX = (((Control)progressBar).RectSize.x * (currentTiles / (float)oldTargetTiles) -
+            float posX = (progressBar.RectSize.x * (currentTiles / (float)oldTargetTiles) -
                           progress.RectSize.x * progress.RectScale.x / 2) / 2;
-            float posX2 = (((Control)progressBar).RectSize.x * (currentTiles / (float)targetTiles) -
+            float posX2 = (progressBar.RectSize.x * (currentTiles / (float)targetTiles) -
                            progress.RectSize.x * progress.RectScale.x / 2) / 2;
-            Vector2 oldPos = new Vector2(posX, ((Control)progressBar).RectSize.y / 2);
-            Vector2 newPos = new Vector2(posX2, ((Control)progressBar).RectSize.y / 2);
+            Vector2 oldPos = new Vector2(posX, progressBar.RectSize.y / 2);
+            Vector2 newPos = new Vector2(posX2, progressBar.RectSize.y / 2);
             Tween.EaseType easeType = Tween.EaseType.In;
             if (twistResult == 0) easeType = Tween.EaseType.Out;
             tween.beginParallel();
@@ -1620,14 +1620,14 @@ public class Main : Control, PresentationLayer
 
             // Each face node slides toward the centre of the merge result, relative to its own
             // block's position.
-            var some1 = resultNPoint - block1PosNPoint;
-            var some2 = resultNPoint - block2PosNPoint;
+            var faceTarget1 = resultNPoint - block1PosNPoint;
+            var faceTarget2 = resultNPoint - block2PosNPoint;
             tween.InterpolateProperty(block1.tileNode.faceNode, "position",
-                block1.tileNode.faceNode.Position, some1,
+                block1.tileNode.faceNode.Position, faceTarget1,
                 mergeAnimationDuration,
                 Tween.TransitionType.Quad, Tween.EaseType.In);
             tween.InterpolateProperty(block2.tileNode.faceNode, "position",
-                block2.tileNode.faceNode.Position, some2,
+                block2.tileNode.faceNode.Position, faceTarget2,
                 mergeAnimationDuration,
                 Tween.TransitionType.Quad, Tween.EaseType.In);
             tween.InterpolateCallback(this, mergeAnimationDuration, nameof(deleteBlock),
@@ -1682,7 +1682,7 @@ public class Main : Control, PresentationLayer
     public void animateTokenFlyingUp(TweenGDX tweener, Vector2 startPos, Vector2 targetPos, string sceneName)
     {
         var token = LoadResource<Node2D>("fx/" + sceneName + ".tscn");
-        var someChild = token.GetNode<Node2D>("offset");
+        var offsetNode = token.GetNode<Node2D>("offset");
         particlesContainer.AddChild(token);
         token.GlobalPosition = startPos;
         token.Visible = false;
@@ -1693,10 +1693,10 @@ public class Main : Control, PresentationLayer
         tweener.beginParallel();
 
         tweener.beginSequence();
-        tweener.InterpolateProperty(someChild, "position", new Vector2(0, 0),
+        tweener.InterpolateProperty(offsetNode, "position", new Vector2(0, 0),
             new Vector2(off, 0), 0.8f,
             Tween.TransitionType.Quad, Tween.EaseType.InOut);
-        tweener.InterpolateProperty(someChild, "position", new Vector2(off, 0),
+        tweener.InterpolateProperty(offsetNode, "position", new Vector2(off, 0),
             new Vector2(0, 0), 0.2f,
             Tween.TransitionType.Quad, Tween.EaseType.InOut);
         tweener.endSequence();
@@ -1725,9 +1725,9 @@ public class Main : Control, PresentationLayer
 
         // Marker x is half the filled width, minus half the marker's scaled width. The mid-move
         // formula above halves both terms, so it lands at a different place than this one.
-        float posX = ((Control)progressBar).RectSize.x * ((float)curValue / (float)maxValue) / 2 -
+        float posX = progressBar.RectSize.x * ((float)curValue / (float)maxValue) / 2 -
                      progress.RectSize.x * progress.RectScale.x / 2;
-        progress.RectPosition = new Vector2(posX, ((Control)progressBar).RectSize.y / 2);
+        progress.RectPosition = new Vector2(posX, progressBar.RectSize.y / 2);
 
 
         updateRewardTokens();
@@ -1821,14 +1821,14 @@ public class Main : Control, PresentationLayer
             // over 5 s.
             reset(true);
             Vector2 targetScale = calcTargetScale();
-            float durationa = 5;
+            float duration = 5;
             objContainer.Visible = true;
             floorTilemap.Visible = true;
             container.Scale = Vector2.Zero;
             tween.InterpolateCallback(this, 0f, nameof(stopSound), "ohm/ohm_loop.ogg");
-            tween.InterpolateProperty(container, "scale", Vector2.Zero, targetScale, durationa,
+            tween.InterpolateProperty(container, "scale", Vector2.Zero, targetScale, duration,
                 Tween.TransitionType.Quad, Tween.EaseType.In);
-            tween.InterpolateCallback(this, durationa, nameof(finalAnimationFinished));
+            tween.InterpolateCallback(this, duration, nameof(finalAnimationFinished));
         }
     }
 
@@ -2182,11 +2182,11 @@ public class Main : Control, PresentationLayer
             tween.beginSequence();
             tween.pause(delay);
             tween.beginParallel();
-            double pitcho = 1 + tileBlock.value * 0.05;
+            double pitch = 1 + tileBlock.value * 0.05;
             // The highest-value blocks and gold blocks shine. All other blocks turn gray.
             if (tileBlock.value == scoreVector.highestValue || tileBlock.gold)
             {
-                tween.InterpolateCallback(this, 0, nameof(playSound), "ding2.ogg", pitcho);
+                tween.InterpolateCallback(this, 0, nameof(playSound), "ding2.ogg", pitch);
                 tween.InterpolateCallback(this, 0, nameof(highlightFinalTile), tileBlock);
                 tween.InterpolateProperty(tileBlock.tileNode, "scale", Vector2.One,
                     new Vector2(1.02f, 1.02f),
@@ -2195,7 +2195,7 @@ public class Main : Control, PresentationLayer
             }
             else
             {
-                tween.InterpolateCallback(this, 0, nameof(playSound), "ding.ogg", pitcho);
+                tween.InterpolateCallback(this, 0, nameof(playSound), "ding.ogg", pitch);
                 tween.InterpolateCallback(this, 0, nameof(makeTileGray), tileBlock);
                 tween.InterpolateProperty(tileBlock.tileNode, "scale", Vector2.One,
                     new Vector2(0.98f, 0.98f),
@@ -2401,11 +2401,11 @@ public class Main : Control, PresentationLayer
                 }
 
 
-                List<ConfigData.LadderStep> actuallyTest = configData.ladderUnlocks(true);
+                List<ConfigData.LadderStep> lockedSteps = configData.ladderUnlocks(true);
                 ConfigData.LadderStep ladderStep = null;
                 if (!needToHideSomePopup)
                 {
-                    ladderStep = actuallyTest[0];
+                    ladderStep = lockedSteps[0];
                 }
 
                 unlockPopup.setData(configData, ladderStep);

@@ -324,19 +324,19 @@ namespace BlockMerger {
 		}
 
 		public static void impactEffect(Vector2 position, Node container){
-			var ia = Main.LoadResource<CPUParticles2D>("fx/hitfx");
-			ia.Restart();
-			ia.GetNode<CPUParticles2D>("fastStuff").Restart();
-			ia.Position = position;
-			container.AddChild(ia);
+			var hitFx = Main.LoadResource<CPUParticles2D>("fx/hitfx");
+			hitFx.Restart();
+			hitFx.GetNode<CPUParticles2D>("fastStuff").Restart();
+			hitFx.Position = position;
+			container.AddChild(hitFx);
 		}
 		
 		public static void spawnMergeEffect(Vector2 gridPosition, Vector2 direction, TileBlock resultingMergeBlock, GridView gridView, Node container){
-			CPUParticles2D z = createMergeParticles();
-			((Node2D)z).Rotation = direction.Angle();
-			((Node2D)z).Position = gridView.gridToTilePos(gridPosition);
-			((Node2D)z).Modulate = resultingMergeBlock.getColor();
-			container.AddChild(z);
+			CPUParticles2D mergeParticles = createMergeParticles();
+			mergeParticles.Rotation = direction.Angle();
+			mergeParticles.Position = gridView.gridToTilePos(gridPosition);
+			mergeParticles.Modulate = resultingMergeBlock.getColor();
+			container.AddChild(mergeParticles);
 		}
 		
 		public static void freezeEffect(TileBlock frozenBlock, Node2D extraContainer){

@@ -1,11 +1,7 @@
-#region
-
 using System.Collections.Generic;
 using Godot;
 using Godot.Collections;
 using Array = Godot.Collections.Array;
-
-#endregion
 
 namespace Renvelin
 {

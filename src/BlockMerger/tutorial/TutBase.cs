@@ -131,9 +131,8 @@ namespace BlockMerger.tutorial {
 		}
 		public override void startAnimation() {
 			var animationContainer = GetNode<Node2D>("AnimationContainer");
-			var tt = this;
 			animatedSprite = animationContainer.GetNode<AnimatedSprite>("PhoneHand");
-			gridView = new GridView(tt, animationContainer, Main.NATIVE_TILE_SIZE);
+			gridView = new GridView(this, animationContainer, Main.NATIVE_TILE_SIZE);
 
 
 			var tm = Visuals.spawnFloorNode(animationContainer);
@@ -226,7 +225,7 @@ namespace BlockMerger.tutorial {
 			seq.pause(pause);
 
 			// Restarting from the tween itself makes the clip loop indefinitely.
-			seq.InterpolateCallback(tt, 0, "loopTutorialAnimation");
+			seq.InterpolateCallback(this, 0, "loopTutorialAnimation");
 
 			seq.endSequence();
 			seq.start();
